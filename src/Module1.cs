@@ -38,14 +38,14 @@ namespace NetRelay
                     }
                 };
                 ws.Connect();
+
+                timer = new Timer();
+                timer.Interval = 2000;  // 1 saniye = 1000 ms
+                timer.Elapsed += TimerElapsed;
+                timer.Start();
+
+                Console.ReadKey(true);
             }
-
-            timer = new Timer();
-            timer.Interval = 2000;  // 1 saniye = 1000 ms
-            timer.Elapsed += TimerElapsed;
-            timer.Start();
-
-            Console.ReadKey(true);
         }
 
         public static void StartWebSocketServer()
