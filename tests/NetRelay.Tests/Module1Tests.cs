@@ -11,11 +11,17 @@ namespace NetRelay.Tests
         // Port 5001 is fixed in the code: the server starts once for the whole class.
         static Module1Tests() => Module1.StartWebSocketServer();
 
+        // Connects and waits until a first JSON is answered, so that the server has registered the session.
+        // websocket-sharp on .NET drops a connection whose first message arrives while the server is still
+        // opening it (Action.BeginInvoke in WebSocket.open throws): the ping returns once the server reads.
         private static WebSocket Connect(BlockingCollection<string> received)
         {
             var ws = new WebSocket("ws://127.0.0.1:5001/");
             ws.OnMessage += (sender, e) => received.Add(e.Data);
             ws.Connect();
+            ws.Ping();
+            ws.Send("{}");
+            Assert.Equal("Received: {}", Next(received));
             return ws;
         }
 
@@ -45,8 +51,6 @@ namespace NetRelay.Tests
         {
             var received = new BlockingCollection<string>();
             using var ws = Connect(received);
-            ws.Send("{}");
-            Assert.StartsWith("Received: ", Next(received));
 
             for (int i = 0; i < 10; i++)
             {
