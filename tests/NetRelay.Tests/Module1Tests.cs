@@ -36,13 +36,13 @@ namespace NetRelay.Tests
         {
             var received = new BlockingCollection<string>();
             using var ws = Connect(received);
+            var json = "{\"nereye\":\"outespc\",\"out_value\":1}";
             ws.Send("not json");
-            ws.Send("{\"nereye\":\"outespc\",\"out_value\":1}");
+            ws.Send(json);
 
             var answer = Next(received);
             Assert.StartsWith("Received: ", answer);
-            Assert.True(JToken.DeepEquals(JObject.Parse("{\"nereye\":\"outespc\",\"out_value\":1}"),
-                JObject.Parse(answer.Substring("Received: ".Length))));
+            Assert.True(JToken.DeepEquals(JObject.Parse(json), JObject.Parse(answer.Substring("Received: ".Length))));
             Assert.Equal(WebSocketState.Open, ws.ReadyState);
         }
 
