@@ -99,7 +99,7 @@ namespace NetRelay
         {
             protected override void OnOpen()
             {
-                clients.Add(Context.WebSocket);
+                lock (clients) clients.Add(Context.WebSocket);
             }
 
             protected override void OnMessage(MessageEventArgs e)
@@ -119,7 +119,7 @@ namespace NetRelay
 
             protected override void OnClose(CloseEventArgs e)
             {
-                clients.Remove(Context.WebSocket);
+                lock (clients) clients.Remove(Context.WebSocket);
             }
         }
     }
