@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Timers;
-using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using WebSocketSharp;
 using WebSocketSharp.Server;
